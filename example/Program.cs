@@ -23,8 +23,9 @@ namespace BELROLIA.SouthsilArmorCompatibility.Example
             foreach (string path in Directory.GetFiles(patchers, "*.dll", SearchOption.AllDirectories))
             foreach (Type type in Assembly.LoadFrom(path).GetExportedTypes())
             {
+                PropertyInfo targetDlls = type.GetProperty("TargetDLLs");
                 // A static class is abstract and sealed.
-                if (!type.IsAbstract || !type.IsSealed || type.GetProperty("TargetDLLs") == null || type.GetMethod("Patch") == null) continue;
+                if (!type.IsAbstract || !type.IsSealed || targetDlls == null || type.GetMethod("Patch") == null) continue;
                 try
                 {
                     type.GetMethod("Initialize")?.Invoke(null, null);
@@ -34,7 +35,7 @@ namespace BELROLIA.SouthsilArmorCompatibility.Example
                     Console.Error.WriteLine(type.FullName + ": " + error.InnerException.Message);
                     return 1;
                 }
-                var targets = (IEnumerable<string>)type.GetProperty("TargetDLLs").GetValue(null);
+                var targets = (IEnumerable<string>)targetDlls.GetValue(null);
                 Console.WriteLine(type.FullName + " names " + targets.Count() + " assemblies to patch.");
             }
             return 0;

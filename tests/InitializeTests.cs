@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using BELROLIA.SouthsilArmorCompatibility;
 using Xunit;
 
 namespace BELROLIA.SouthsilArmorCompatibility.Tests

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using BELROLIA.SouthsilArmorCompatibility;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
