@@ -157,11 +157,11 @@ namespace BELROLIA.SouthsilArmorCompatibility
             RequireCount("Blackmetal recipe identifiers", blackmetal.Count, 2);
             RequireCount("Yggdrasil recipe identifiers", yggdrasil.Count, 1);
 
-            CustomAttribute[] informational = assembly.CustomAttributes.Where(attribute =>
+            CustomAttribute[] fileVersion = assembly.CustomAttributes.Where(attribute =>
                 attribute.AttributeType.FullName == "System.Reflection.AssemblyFileVersionAttribute" &&
                 attribute.ConstructorArguments.Count == 1 &&
                 (string)attribute.ConstructorArguments[0].Value == "3.1.8").ToArray();
-            RequireCount("AssemblyFileVersion attributes", informational.Length, 1);
+            RequireCount("AssemblyFileVersion attributes", fileVersion.Length, 1);
 
             foreach (Instruction instruction in everybody)
             {
@@ -171,7 +171,7 @@ namespace BELROLIA.SouthsilArmorCompatibility
             foreach (Instruction instruction in version) instruction.Operand = "3.1.8.1";
             foreach (Instruction instruction in blackmetal) instruction.Operand = "BlackMetal";
             foreach (Instruction instruction in yggdrasil) instruction.Operand = "YggdrasilWood";
-            CustomAttribute attributeToPatch = informational[0];
+            CustomAttribute attributeToPatch = fileVersion[0];
             // The argument is replaced whole with a new CustomAttributeArgument.
             attributeToPatch.ConstructorArguments[0] = new CustomAttributeArgument(assembly.MainModule.TypeSystem.String, "3.1.8.1");
             // This change is part of the bytes that must hash to GeneratedPatchedSha256.
