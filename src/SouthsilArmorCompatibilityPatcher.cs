@@ -171,9 +171,8 @@ namespace BELROLIA.SouthsilArmorCompatibility
             foreach (Instruction instruction in version) instruction.Operand = "3.1.8.1";
             foreach (Instruction instruction in blackmetal) instruction.Operand = "BlackMetal";
             foreach (Instruction instruction in yggdrasil) instruction.Operand = "YggdrasilWood";
-            CustomAttribute attributeToPatch = fileVersion[0];
             // The argument is replaced whole with a new CustomAttributeArgument.
-            attributeToPatch.ConstructorArguments[0] = new CustomAttributeArgument(assembly.MainModule.TypeSystem.String, "3.1.8.1");
+            fileVersion[0].ConstructorArguments[0] = new CustomAttributeArgument(assembly.MainModule.TypeSystem.String, "3.1.8.1");
             // This change is part of the bytes that must hash to GeneratedPatchedSha256.
             assembly.Name.Version = new Version(3, 1, 8, 1);
 
