@@ -105,7 +105,7 @@ namespace BELROLIA.SouthsilArmorCompatibility
                     if (Directory.Exists(plugins)) return plugins;
                 }
             }
-            throw new InvalidOperationException("BepInEx/plugins was not found beside the game or the installed patcher. Checked: " + string.Join("; ", attempted.ToArray()) + ". SouthsilArmor was not modified.");
+            throw new InvalidOperationException("BepInEx/plugins was not found beside the game or the installed patcher. Checked: " + string.Join("; ", attempted) + ". SouthsilArmor was not modified.");
         }
 
         public static void Patch(ref AssemblyDefinition assembly)
